@@ -34,7 +34,7 @@ using CompressionHelper = TouchpointAnalyticsClientAPI.Code.Cloud.Utils.Compress
 
 namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 {
-    public class AwsKinesisClient : CloudClient
+    public partial class AwsKinesisClient : CloudClient
     {
         /// <summary>
         /// This is one logger shared by all instances of this client.

@@ -48,7 +48,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
     /// record, but the proxy decision object sits in a static field, so every instance in the
     /// process reads and writes the same one.
     /// </summary>
-    public class AwsKinesisClient : CloudClient
+    public partial class AwsKinesisClient : CloudClient
     {
         /// <summary>
         /// SDK client signed by the Cognito credentials below and bound to the region from the
