@@ -69,7 +69,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
         /// </summary>
         private CognitoAWSCredentials _credentials;
         private IAmazonProperties _props;
-        private static readonly ILog LOG = LogManager.GetLogger(typeof(AwsKinesisClient));
         /// <summary>
         /// Used as the source name for every Windows event log entry written by this class.
         /// </summary>
@@ -86,33 +85,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
         /// guarantees.
         /// </summary>
         private static ProxyOutputDecision _proxyOutputDecision = null;
-
-        /// <summary>
-        /// Records a successful path: policy type and method from the proxy entry, the current
-        /// value computed from the entry's proxy list and the proxy that worked (with "|" and "NA"
-        /// as the separator and fallback arguments), Applied/Allowed status, and a NoError code. It
-        /// also flags the shared decision as proxy-worked. The parameter is passed by ref and
-        /// shares the field's name, so callers pass the instance field itself. Any exception is
-        /// logged and swallowed, leaving the record partly updated.
-        /// </summary>
-        private static void SetTAIProxyResult(ref TACDevicePolicy _tacDevicePolicy, ProxyList ProxyInfo, string UsedProxy)
-        {
-            try
-            {
-                _tacDevicePolicy.Policy = ProxyInfo.ProxyMethod;
-                _tacDevicePolicy.CurrentValue = _tacDevicePolicy.GetCurrentValue(ProxyInfo.ListOfProxy, UsedProxy, "|", "NA");
-                _tacDevicePolicy.ActionStatus = DevicePolicyEnums.ActionStatusEnum.Applied;
-                _tacDevicePolicy.Action = DevicePolicyEnums.ActionEnum.Allowed;
-                _proxyOutputDecision.HadProxyWorked = true;
-                _tacDevicePolicy.PolicyErrorCode = DevicePolicyEnums.PolicyErrorStatusEnum.NoError.GetHashCode();
-                _tacDevicePolicy.PolicyErrorMsg = DevicePolicyEnums.PolicyErrorStatusEnum.NoError;
-                _tacDevicePolicy.Method = ProxyInfo.GetDeviceProxyMethodValue();
-            }
-            catch(Exception ex)
-            {
-                LOG.Error("Error occured while setting TAI proxy result: " + ex.Message);
-            }
-        }
 
         /// <summary>
         /// Records a failure code on the policy record. The policy value is recomputed only when
@@ -611,7 +583,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                 LOG.Warn(PutRecordFailureMessage);
                                             }
 
-
                                         } while (bValretry);
                                         #endregion
                                         LOG.Warn(String.Format("Use Auth Proxy: {0}", ProxyWithAuth));
@@ -965,7 +936,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                     LOG.Error("Error while checking entitlement prefixes for partition key - " + exception.Message);
                 }
 
-                
                 // The GUID suffix makes each key unique even when the prefixes are identical,
                 // which spreads records across shards by hash.
                 partitionKey += Guid.NewGuid().ToString();
@@ -1532,26 +1502,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
             _tacDevicePolicy.Action = DevicePolicyEnums.ActionEnum.Allowed;
             _tacDevicePolicy.ActionStatus = DevicePolicyEnums.ActionStatusEnum.NA;
         }
-        /// <summary>
-        /// The credentials are for the configured identity pool in us-east-1, while the Kinesis
-        /// client uses the configured region. The clock correction is set before the clients are
-        /// built.
-        /// </summary>
-        public AwsKinesisClient(IAmazonProperties props)
-        {
-            _props = props;
-            _credentials = new CognitoAWSCredentials(props.AwsCognitoIdentityPool, RegionEndpoint.USEast1);
-            // AWSConfigs.ManualClockCorrection is a process-wide SDK setting, so this NTP offset
-            // also affects request signing for every other SDK client in the process.
-            AWSConfigs.ManualClockCorrection = TimeUtils.GetNTPTimeDiff();
-            _kinesisClient = new AmazonKinesisClient(_credentials, new AwsKinesisConfig(RegionEndpoint.GetBySystemName(props.AwsRegionEndpoint)));
-            _kinesisHttpClient = new AwsKinesisHttpClient();
-            // The gateway client waits up to five minutes per request, compared with one minute
-            // for the Cognito identity calls.
-            _kinesisHttpClient.Timeout = TimeSpan.FromMinutes(5);
-
-            CreateTACDevicePolicyInstance();
-        }
 
         /// <summary>
         /// SetLastError = true lets Marshal.GetLastWin32Error return this call's error code after a
@@ -1560,29 +1510,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern bool WTSQueryUserToken(UInt32 sessionId, out SafeTokenHandle Token);
 
-        public override List<string> ListContainers()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override List<string> ListFiles(string container)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool DeleteFile(string container, string fileName, bool wasOngoing = false)
-        {
-            throw new NotImplementedException();
-        }
-
         public override bool RenameFile(string sourcePath, string destPath)
         {
             throw new NotImplementedException();
-        }
-
-        public override bool FileExists(string container, string fileName)
-        {
-            return false;
         }
 
         /// <summary>
@@ -1669,7 +1599,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
             return false;
         }
 
-
         /// <summary>
         /// SDK upload with identity-pool credentials. It compresses or copies the payload, calls
         /// KinesisPutRecordRequest, and treats only HTTP 200 as success. There is no try/catch
@@ -1718,60 +1647,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 }
             }
 
-            return false;
-        }
-
-        /// <summary>
-        /// Reads the whole file as text, decrypts it and writes it to a memory stream, then tries
-        /// the gateway and, if "transfer.FallBackToCognito" is true or missing, the SDK path. It
-        /// returns false when both fail, when fallback is off, or on an exception. The policy
-        /// record is saved in every case.
-        /// </summary>
-        protected override bool InternalUploadFile(string container, string destinationFileName, FileInfo fileToUpload, int retries)
-        {
-            // Called first so the shared decision object exists and Action/ActionStatus are reset
-            // before any put method writes to them.
-            CreateTACDevicePolicyInstance();
-            using (MemoryStream inStream = new MemoryStream())
-            using (FileStream sourceStream = fileToUpload.OpenRead())
-            {
-                using (StreamReader sr = new StreamReader(sourceStream))
-                using (var sw = new StreamWriter(inStream))
-                {
-                    try
-                    {
-                        string dataRaw = sr.ReadToEnd();
-                        dataRaw = CryptoUtils.DecryptString(dataRaw);
-                        sw.Write(dataRaw);
-                        sw.Flush();
-                        // The StreamWriter is flushed and the stream rewound, so the upload
-                        // methods read the decrypted text from the start.
-                        inStream.Seek(0, SeekOrigin.Begin);
-                        if (APIGatewayPut(inStream, destinationFileName, retries))
-                        {
-                            return true;
-                        }
-
-                        var fallBackToCognito = TaConfigurationFile.Instance.ReadBool("transfer.FallBackToCognito");
-                        fallBackToCognito = fallBackToCognito ?? true;
-
-                        if (fallBackToCognito.Value)
-                        {
-                            return KinesisPut(inStream, container, destinationFileName, retries);
-                        }                        
-                    }
-                    catch (Exception ex)
-                    {
-                        LOG.Error("Unable to send record to Kinesis: ", ex);
-                    }
-                    finally
-                    {
-                        // Save runs even after an early return or an exception, so every upload
-                        // attempt leaves a policy record.
-                        _tacDevicePolicy.Save();
-                    }
-                }
-            }
             return false;
         }
 
