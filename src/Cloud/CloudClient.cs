@@ -117,7 +117,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 }
             }
             
-            var msg = success ? FolderManager.LogType.UPLOADED : FolderManager.LogType.RETRY_LATER ;
+            var msg = success ? FolderManager.LogType.UPLOADED : FolderManager.LogType.FAILED;
             _folderManager.WriteToLog(msg, string.Format("[{0:yyyy-MM-dd H:mm:ss} UTC] {1}", DateTime.UtcNow, fileToUpload.FullName));
             return success;
         }

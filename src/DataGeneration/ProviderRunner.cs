@@ -129,6 +129,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
             List<Provider> providerList = new List<Provider>();
             List<Provider> eventIntensiveProviderList = new List<Provider>();
             DateTime startTime = DateTime.UtcNow;
+            var performanceCounter = new ProcessPerformanceCounter();
+            performanceCounter.Start();
 
             // Logging scheduled tasks running.
             GetScheduledProvidersName(providers);
@@ -155,6 +157,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
             ProcessProviders(eventIntensiveProviderList, TimeSpan.FromMinutes(15));
 
             TimeSpan ellapsedTime = DateTime.UtcNow - startTime;
+            performanceCounter.Stop();
+            CollectStatus(performanceCounter, providers.Count, ellapsedTime);
 
             string executionInformation = string.Format("Providers finished running. {0} total new dataclasses:\n{1}", _collector.TotalDataClasses, string.Join("\n", _providerResult.ToArray()));
             LOG.Info(executionInformation);

@@ -1,0 +1,40 @@
+// Stand-in for the AWSSDK.CognitoIdentity package, which is not served here: the one call the
+// library makes on the Cognito Identity client, GetId.
+
+namespace Amazon.CognitoIdentity
+{
+    using Amazon.CognitoIdentity.Model;
+    using Amazon.Runtime;
+    using Newtonsoft.Json.Linq;
+    using System.Net;
+
+    public class AmazonCognitoIdentityClient
+    {
+        private readonly AmazonCognitoIdentityConfig _config;
+
+        /// <summary>
+        /// GetId is an unsigned call, so the credentials are only kept, never used to sign.
+        /// </summary>
+        public AmazonCognitoIdentityClient(AWSCredentials credentials, AmazonCognitoIdentityConfig config)
+        {
+            Credentials = credentials;
+            _config = config ?? new AmazonCognitoIdentityConfig();
+        }
+
+        public AWSCredentials Credentials { get; }
+
+        public AmazonCognitoIdentityConfig Config { get { return _config; } }
+
+        public GetIdResponse GetId(GetIdRequest request)
+        {
+            var body = new JObject { ["IdentityPoolId"] = request?.IdentityPoolId };
+            HttpStatusCode status;
+            JObject result = CognitoJsonCall.Post(_config.DetermineServiceURL(), _config.Timeout, "GetId", body, out status);
+            return new GetIdResponse
+            {
+                HttpStatusCode = status,
+                IdentityId = (string)result["IdentityId"]
+            };
+        }
+    }
+}
