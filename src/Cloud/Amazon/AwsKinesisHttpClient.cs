@@ -207,8 +207,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                     }
                     else
                     {
-                        handler.UseProxy = false;
                         handler.Proxy = null;
+                        handler.UseProxy = false;
                     }
 
                     using (var httpClient = new HttpClient(handler))

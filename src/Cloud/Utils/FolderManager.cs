@@ -449,6 +449,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         {
             FileInfo[] sortedFiles = new FileInfo[0];
 
+            // Exists is cached from before the folder was created by FolderManager; read it anew.
+            _folder.Refresh();
             if (!_folder.Exists)
             {
                 return sortedFiles;
