@@ -154,5 +154,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Tests
             Assert.Empty(TestEnv.Server.Records);
             Assert.Equal(new[] { "off.json" }, FileNames("retry-later"));
         }
+
+        [Fact]
+        public void SaveToDiskWritesMonitorDataAsJsonAndSendsIt()
+        {
+            TestEnv.Reset();
+            var handler = AuthenticatedHandler();
+
+            Assert.True(handler.SaveToDisk("{\"m\":1}", "SystemMonitor"));
+            Assert.True(handler.SaveToDisk("plain text", "SystemMonitor"));
+
+            Assert.Equal(new[] { "{\"m\":1}", "\"plain text\"" }, new[] { Sent(0), Sent(1) });
+            Assert.All(FileNames("uploaded"), name => Assert.StartsWith("SystemMonitor_", name));
+        }
+
+        [Fact]
+        public void FarewellUploadIsSentAfterOptOut()
+        {
+            TestEnv.Reset(optIn: false);
+            var handler = AuthenticatedHandler();
+
+            handler.FarewellUpload(Payload("farewell.json", "{\"bye\":1}"));
+
+            Assert.Equal("{\"bye\":1}", Sent(0));
+        }
     }
 }
