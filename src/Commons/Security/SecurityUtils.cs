@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
@@ -17,7 +16,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
             try
             {
                 var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(typeof(SecurityUtils).Assembly.Location));
-                if (certificate.GetNameInfo(X509NameType.SimpleName, false)?.IndexOf(Maker, StringComparison.OrdinalIgnoreCase) < 0
+                if ((certificate.GetNameInfo(X509NameType.SimpleName, false) ?? "").IndexOf(Maker, StringComparison.OrdinalIgnoreCase) < 0
                     && certificate.Subject.IndexOf("O=" + Maker, StringComparison.OrdinalIgnoreCase) < 0)
                 {
                     return false;
@@ -26,10 +25,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
                 {
                     return chain.Build(certificate);
                 }
-            }
-            catch (CryptographicException)
-            {
-                return false;
             }
             catch (Exception)
             {
