@@ -13,17 +13,12 @@ namespace Amazon.CognitoIdentity
         private readonly AmazonCognitoIdentityConfig _config;
 
         /// <summary>
-        /// GetId is an unsigned call, so the credentials are only kept, never used to sign.
+        /// GetId is an unsigned call, so the credentials are not used.
         /// </summary>
         public AmazonCognitoIdentityClient(AWSCredentials credentials, AmazonCognitoIdentityConfig config)
         {
-            Credentials = credentials;
             _config = config ?? new AmazonCognitoIdentityConfig();
         }
-
-        public AWSCredentials Credentials { get; }
-
-        public AmazonCognitoIdentityConfig Config { get { return _config; } }
 
         public GetIdResponse GetId(GetIdRequest request)
         {

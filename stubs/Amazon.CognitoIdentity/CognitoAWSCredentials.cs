@@ -31,12 +31,6 @@ namespace Amazon.CognitoIdentity
 
         public string IdentityPoolId { get; }
 
-        /// <summary>The identity id last obtained, or null before the first call.</summary>
-        public string IdentityId
-        {
-            get { lock (_lock) return _identityId; }
-        }
-
         /// <summary>Forgets the identity id and keys, then gets a new identity id.</summary>
         public Task RefreshIdentityAsync()
         {

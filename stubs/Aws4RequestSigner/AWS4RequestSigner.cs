@@ -35,7 +35,7 @@ namespace Aws4RequestSigner
         /// Signs at the given time (UTC). Headers already on the request and its content are
         /// signed with it; headers added afterwards (such as X-Amz-Security-Token) go unsigned.
         /// </summary>
-        public async Task<HttpRequestMessage> Sign(HttpRequestMessage request, string service, string region, DateTime signingTimeUtc)
+        private async Task<HttpRequestMessage> Sign(HttpRequestMessage request, string service, string region, DateTime signingTimeUtc)
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
             if (request.RequestUri == null || !request.RequestUri.IsAbsoluteUri) throw new ArgumentException("The request needs an absolute RequestUri", nameof(request));
@@ -86,7 +86,7 @@ namespace Aws4RequestSigner
         }
 
         /// <summary>kSigning = HMAC(HMAC(HMAC(HMAC("AWS4" + secret, date), region), service), "aws4_request").</summary>
-        public static byte[] SigningKey(string secretKey, string dateStamp, string region, string service)
+        private static byte[] SigningKey(string secretKey, string dateStamp, string region, string service)
         {
             byte[] kDate = Hmac(Encoding.UTF8.GetBytes("AWS4" + secretKey), dateStamp);
             byte[] kRegion = Hmac(kDate, region);
