@@ -21,14 +21,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
         {
             BackingFile = new FileInfo(path);
             _itemType = itemType;
-            Identifier = identifier;
             _maxFileSize = maxFileSize;
             DeserealizedList = new List<object>();
         }
 
         public FileInfo BackingFile { get; private set; }
-
-        public string Identifier { get; private set; }
 
         public IList DeserealizedList { get; private set; }
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Reflection;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 
@@ -40,7 +40,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Providers
         /// <summary>Data class keys not collected on devices that are not enrolled ("providers.nonEnrolledDisabledKeys").</summary>
         protected Lazy<List<string>> NonTechpulseDisableDCKey { get; } = new Lazy<List<string>>(() => TaConfigurationFile.Instance.ReadList<string>("providers.nonEnrolledDisabledKeys"));
 
-        protected Lazy<bool> ShouldCollect { get; } = new Lazy<bool>(() => BaseTouchpointAnalyticsClientPropertiesIni.OptIn == true);
+        protected Lazy<bool> ShouldCollect { get; } = new Lazy<bool>(() => ConsentHelper.OptedIn);
 
         protected Lazy<List<string>> Deployers { get; } = new Lazy<List<string>>(TaInstallerUtils.GetDeployersValueInToLower);
 
