@@ -246,7 +246,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             }
             catch (WebException e)
             {
-                throw new Exception(string.Format("Error while executing a request. Server returned '{0}' with message: {1}", e.Status, e.Response), e);
+                e.Response?.Close();
+                throw new Exception(string.Format("Error while executing a request. Server returned '{0}' with message: {1}", e.Status, e.Message), e);
             }
         }
         
@@ -258,8 +259,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
                 return "";
             }
 
-            var result = new StreamReader(response.GetResponseStream()).ReadToEnd();
-            response.Close();
+            string result;
+            try
+            {
+                result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            }
+            finally
+            {
+                response.Close();
+            }
 
             return result;
         }
@@ -430,7 +438,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize(_currentUploadsFileLock);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool b)

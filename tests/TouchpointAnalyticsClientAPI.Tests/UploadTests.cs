@@ -125,6 +125,44 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Tests
             Assert.Equal(new[] { "new.json" }, FileNames("retry-later"));
         }
 
+        [Fact]
+        public void FailedMonitorDataWaitsInItsOwnFolderWithoutTrimmingTheBacklog()
+        {
+            TestEnv.Reset();
+            TestEnv.Config(("general.backlogSizeMB", 0.002));
+            var handler = AuthenticatedHandler();
+            var padded = "{\"p\":\"" + new string('x', 1200) + "\"}";
+            handler.AddToBacklog(new List<FileInfo> { Payload("backlog.json", padded) });
+            TestEnv.Server.RefusePuts = true;
+
+            handler.SaveToDisk(padded, "Monitor");
+            System.Threading.Thread.Sleep(20);
+            handler.SaveToDisk(padded, "Monitor");
+
+            Assert.Equal(new[] { "backlog.json" }, FileNames("retry-later"));
+            Assert.Single(FileNames("retry-monitor-later"));
+        }
+
+        [Fact]
+        public void CopyThatFailsIsReportedAsFailed()
+        {
+            TestEnv.Reset();
+            var manager = new FolderManager(typeof(UploadTests));
+            var file = Payload("lost.json", "{\"n\":8}");
+            Directory.Delete(Folder("uploaded"));
+            Directory.Delete(Folder("retry-later"));
+
+            Assert.False(manager.CopyToUploaded(file.FullName));
+            Assert.False(manager.CopyToRetryLater(file.FullName));
+        }
+
+        [Fact]
+        public void ClientDisposes()
+        {
+            TestEnv.Reset();
+            new ConnectionBuilder().SetAmazonProperties(new CloudProperties()).Build(ConnectionPolicy.AMAZON_KINESIS).Dispose();
+        }
+
         [Theory]
         [InlineData("transfer.stop", true, true)]
         [InlineData("transfer.hold", true, true)]

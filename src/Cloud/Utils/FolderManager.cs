@@ -50,6 +50,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
 
         private FolderSizeManager _backlogSizeManager;
         private FolderSizeManager _uploadedSizeManager;
+        private FolderSizeManager _retryMonitorSizeManager;
 
         public enum LogType
         {
@@ -133,18 +134,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             }
 
             // Backlog size is in megabytes and defaults to 500 when the setting is missing; the
-            // same limit is applied separately to the retry-later and uploaded folders.
+            // same limit is applied separately to the retry-later, retry-monitor and uploaded folders.
             float maxCapacity = Commons.Configuration.TaConfigurationFile.Instance.ReadFloat("general.backlogSizeMB") ?? DEFAULT_BACKLOG_SIZE;
             // Each size manager trims its folder at construction, so creating a FolderManager can
-            // delete the oldest files from both folders.
+            // delete the oldest files from these folders.
             _backlogSizeManager = new FolderSizeManager(_retryLaterFolder, maxCapacity);
             _uploadedSizeManager = new FolderSizeManager(_uploadedFolder, maxCapacity);
+            _retryMonitorSizeManager = new FolderSizeManager(_retryMonitorLaterFolder, maxCapacity);
         }
 
         /// <summary>
-        /// Frees space in the uploaded folder first, then copies or moves the file there. The
-        /// result reflects only whether an exception was thrown, not the outcome of CopyFile, which
-        /// returns false on copy failure.
+        /// Frees space in the uploaded folder first, then copies or moves the file there. Returns
+        /// false when an exception is thrown or the copy or move fails.
         /// </summary>
         public bool CopyToUploaded(string filePath, out FileInfo destinationFile, bool moveInstead = false)
         {
@@ -154,8 +155,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
                 // Room is made before the copy, so older uploaded files may be deleted even when
                 // the copy itself then fails.
                 _uploadedSizeManager.MakeRoomFor(file);
-                CopyFile(_uploadedFolder, file, moveInstead, out destinationFile);
-                return true;
+                return CopyFile(_uploadedFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -179,8 +179,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             try
             {
                 _backlogSizeManager.MakeRoomFor(file);
-                CopyFile(_retryLaterFolder, file, moveInstead, out destinationFile);
-                return true;
+                return CopyFile(_retryLaterFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -190,17 +189,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         }
 
         /// <summary>
-        /// The retry-monitor folder has no size manager of its own; room is made by deleting the
-        /// oldest files from the retry-later folder, not from this folder.
+        /// Same contract as CopyToRetryLater, but limited by the retry-monitor size manager.
         /// </summary>
         public bool CopyToRetryMonitorLater(string filePath, out FileInfo destinationFile, bool moveInstead = false)
         {
             FileInfo file = new FileInfo(filePath);
             try
             {
-                _backlogSizeManager.MakeRoomFor(file);
-                CopyFile(_retryMonitorLaterFolder, file, moveInstead, out destinationFile);
-                return true;
+                _retryMonitorSizeManager.MakeRoomFor(file);
+                return CopyFile(_retryMonitorLaterFolder, file, moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -224,8 +221,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             try
             {
                 FileInfo destinationFile;
-                CopyFile(_malformedFolder, new FileInfo(filePath), moveInstead, out destinationFile);
-                return true;
+                return CopyFile(_malformedFolder, new FileInfo(filePath), moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -238,8 +234,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             try
             {
                 FileInfo destinationFile;
-                CopyFile(_sizeExceededFolder, new FileInfo(filePath), moveInstead, out destinationFile);
-                return true;
+                return CopyFile(_sizeExceededFolder, new FileInfo(filePath), moveInstead, out destinationFile);
             }
             catch (Exception)
             {
@@ -280,8 +275,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
                         return;
                 }
 
-                logFile.WriteLine(message);
-                logFile.Close();
+                try
+                {
+                    logFile.WriteLine(message);
+                }
+                finally
+                {
+                    logFile.Close();
+                }
             }
             catch
             {
@@ -408,23 +409,23 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         {
             long currentSize = CalculateCurrentSize();
             LOG.DebugFormat("Making room if needed for a {0}kb file. Current capacity: {1}kb/{2}kb", file.Length/1024, currentSize/1024, _maxSize/1024);
-            // Negative means the file already fits; e.g. limit 100, used 90 and a 10-byte file
-            // give 0, which still triggers deletion because the check is strict.
+            // Zero or negative means the file already fits; e.g. limit 100, used 90 and a 10-byte
+            // file give 0.
             long requiredSpace = file.Length - (_maxSize - currentSize);
-            if (requiredSpace < 0)
+            if (requiredSpace <= 0)
             {
                 return;
             }
             LOG.DebugFormat("Need an extra {0}kb", requiredSpace/1024);
 
-            // Deletes oldest first until the running deficit drops below zero. Exceptions from
+            // Deletes oldest first until the running deficit drops to zero. Exceptions from
             // Delete are not caught here; they reach the CopyTo* callers, which then return false.
             foreach (FileInfo fileInfo in ContainedFiles())
             {
                 LOG.InfoFormat("Deleting a {0}kb file from {1:dd/MM/yy H:mm:ss} to make room for the new one", fileInfo.Length/1024, fileInfo.CreationTime);
                 requiredSpace -= fileInfo.Length;
                 fileInfo.Delete();
-                if (requiredSpace < 0)
+                if (requiredSpace <= 0)
                 {
                     break;
                 }
