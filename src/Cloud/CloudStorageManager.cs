@@ -102,7 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
         {
             LOG.Warn("Attempting to upload retry-later files...");
 
-            _cloudClient.FlushFailedFiles(_container, file =>
+            _cloudClient?.FlushFailedFiles(_container, file =>
                                                       {
                                                           var result = HashStore.Instance.Validate(file);
 

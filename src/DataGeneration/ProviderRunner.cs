@@ -255,8 +255,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
                                 windowsRuntimeFile.Delete();
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            LOG.Error(ex);
                         }
                     }
                     item.ReleaseMutex();

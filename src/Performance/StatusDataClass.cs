@@ -129,7 +129,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
             // Nullable values print as empty text when null, for example "1.0, 12.5, 0, 3, 2, 4,
             // 900, , , , ". Only some of the measured fields are printed.
             return ClassVersion + ", " + ProgramDataFolderSize + ", " + TransferInterfaceFolderSize + ", " + HistoryFolderSize + ", " + LogsFolderSize + ", " +
-                ProvidersRun + ", " + ProvidersElapsedTime + ", " + PeakMemoryUsage + ", " + AverageCpuUsage + ", " + AverageIORead + ", " + AverageIOWrite;
+                ProvidersRun + ", " + ProvidersElapsedTime + ", " + AverageCpuUsage + ", " + AverageMemoryUsage + ", " + AverageIORead + ", " + AverageIOWrite;
         }
 
         /// <summary>

@@ -1621,7 +1621,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                     data.CopyTo(outStream);
                     data.Flush();
                 }
-                response = KinesisPutRecordRequest(streamName, TouchpointAnalyticsClientConstants.CompressPayloadMRU, outStream, retries);
+                response = KinesisPutRecordRequest(streamName, callerMRUIdentity, outStream, retries);
                 // Only the HTTP status is checked here; the sequence number and shard id are not
                 // required on this path.
                 if (response != null && response.HttpStatusCode == HttpStatusCode.OK)

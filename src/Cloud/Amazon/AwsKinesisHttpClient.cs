@@ -65,7 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
             {
                 try
                 {
-                    result = JsonConvert.DeserializeObject<KinesisPutRecordResponse>(responseString);
+                    result = JsonConvert.DeserializeObject<KinesisPutRecordResponse>(responseString) ?? result;
                 }
                 catch (Exception ex)
                 {

@@ -47,6 +47,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
             SHA256 mySHA256 = SHA256.Create();
             byte[] inputbytes = Encoding.ASCII.GetBytes(input);
             byte[] hash = mySHA256.ComputeHash(inputbytes);
+            mySHA256.Dispose();
             StringBuilder hexValue = new StringBuilder();
 
             if (hash.Length < 7)
