@@ -5,8 +5,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
     using System.Threading;
 
     /// <summary>
-    /// Samples this process once a second between Start and Stop: CPU percent, working set (MB),
-    /// (I/O counters are not sampled; they stay null).
+    /// Samples this process once a second between Start and Stop: CPU percent and working set (MB).
+    /// I/O counters are not sampled; they stay null.
     /// </summary>
     public class ProcessPerformanceCounter
     {
@@ -46,9 +46,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Performance
                 var process = Process.GetCurrentProcess();
                 var now = DateTime.UtcNow;
                 var wall = (now - _lastTime).TotalMilliseconds;
-                var cpu = wall > 0 ? (process.TotalProcessorTime - _lastCpu).TotalMilliseconds * 100 / (wall * Environment.ProcessorCount) : 0;
+                var totalCpu = process.TotalProcessorTime;
+                var cpu = wall > 0 ? (totalCpu - _lastCpu).TotalMilliseconds * 100 / (wall * Environment.ProcessorCount) : 0;
                 var memory = process.WorkingSet64 / 1024d / 1024d;
-                _lastCpu = process.TotalProcessorTime;
+                _lastCpu = totalCpu;
                 _lastTime = now;
                 _samples++;
                 _cpuSum += cpu;
