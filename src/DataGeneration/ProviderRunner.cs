@@ -241,7 +241,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
                                 {
                                     json = CryptoUtils.DecryptString(json);
                                 }
-                                if (!string.IsNullOrEmpty(json) && !string.IsNullOrEmpty(json))
+                                if (!string.IsNullOrEmpty(json))
                                 {
                                     if (windowsRuntimeFile.Name.Equals("WindowsRunTime.json"))
                                     {
@@ -269,7 +269,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
             }
             if (nonProviderDataClassList != null && nonProviderDataClassList.Count > 0)
             {
-                nonProviderDataClassList = nonProviderDataClassList.Distinct(JToken.EqualityComparer).ToList<JToken>();
+                nonProviderDataClassList = nonProviderDataClassList.Distinct(JToken.EqualityComparer).ToList();
             }
             return nonProviderDataClassList;
         }
@@ -279,8 +279,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
             if (providers != null && providers.Count > 0)
             {
                 StringBuilder sb = new StringBuilder();
-                IEnumerable<Provider> p = providers;
-                foreach (var x in p ?? Enumerable.Empty<Provider>())
+                foreach (var x in providers)
                 {
                     if (x is Provider)
                     {
@@ -569,7 +568,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 
                 lock (TotalNumberOfDataClassesOfType)
                 {
-                    ((DataClass)dataClass).Instance = ++TotalNumberOfDataClassesOfType[dataClass.GetType()];
+                    dataClass.Instance = ++TotalNumberOfDataClassesOfType[dataClass.GetType()];
                 }
 
                 var jtoken = DataClassUtils.GetJsonRepresentationFromDataClass(dataClass);
@@ -701,7 +700,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 
                                         if (kvp.Key is HPAppsProvider)
                                         {
-                                            var dataClassesByApp = localList.ToLookup<DataClass, string, DataClass>(dc => ((HPAppsBaseDataClass)dc).AppName, dc => dc);
+                                            var dataClassesByApp = localList.ToLookup(dc => ((HPAppsBaseDataClass)dc).AppName, dc => dc);
 
                                             (kvp.Key as HPAppsProvider).AppsMetadata.ForEach((HPAppMetadata metadata) =>
                                                 HistoryFile.FileForNameAndType(metadata.HistoryFileName, typeof(HPAppsBaseDataClass), 10485760)

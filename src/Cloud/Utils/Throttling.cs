@@ -39,7 +39,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils
         {
             // In test mode a configured bucket replaces the hash so tests can force either
             // outcome.
-            if (TestingProperties.Instance.TestMode && TestingProperties.Instance.HashBucket.HasValue && TestingProperties.Instance.HashBucket.HasValue)
+            if (TestingProperties.Instance.TestMode && TestingProperties.Instance.HashBucket.HasValue)
             {
                 return TestingProperties.Instance.HashBucket.Value;
             }
