@@ -98,12 +98,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             var success = InternalUploadFile(container, remoteFileName, fileToUpload, HttpHandler.MaxExponentialRetry);
             if (success)
             {
-                var copyPresentVerb = "Copying";
-                var copyPastVerb = "copied";
-
-                LOG.Debug(string.Format("{0} file [{1}] to uploaded files folder", copyPresentVerb, fileToUpload.FullName));
+                LOG.Debug(string.Format("Copying file [{0}] to uploaded files folder", fileToUpload.FullName));
                 _folderManager.CopyToUploaded(fileToUpload.FullName, out fileDestination, moveInsteadOfCopying);
-                LOG.Debug(string.Format("Success! File [{0}] {1} to uploaded files folder", fileToUpload.FullName, copyPastVerb));
+                LOG.Debug(string.Format("Success! File [{0}] copied to uploaded files folder", fileToUpload.FullName));
             }
             else
             {
@@ -441,7 +438,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
             _currentUploadsFileLock.Close();
             _currentUploadsFileLock = null;

@@ -65,7 +65,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 // GetHashCode on an enum returns its underlying integer, so the error code stored
                 // is the numeric value of Unknown. This clears any failure recorded by an earlier
                 // attempt in the same upload.
-                _tacDevicePolicy.PolicyErrorCode = (long)DevicePolicyEnums.PolicyErrorStatusEnum.Unknown.GetHashCode();
+                _tacDevicePolicy.PolicyErrorCode = DevicePolicyEnums.PolicyErrorStatusEnum.Unknown.GetHashCode();
                 _tacDevicePolicy.PolicyErrorMsg = DevicePolicyEnums.PolicyErrorStatusEnum.Unknown;
                 _tacDevicePolicy.Method = ProxyInfo.GetDeviceProxyMethodValue();
             }

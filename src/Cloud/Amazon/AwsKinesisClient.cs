@@ -984,13 +984,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                 if (DaasHelper.DeviceIsEnrolled)
                 {
                     var logInfo = "Device is enrolled to Daas but auth token not received. Uploading using open API gateway url";
-                    LOG.Warn(logInfo ?? "");
+                    LOG.Warn(logInfo);
 					EventLogUtils.WriteEntryInEvents(logInfo, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.TechpulseServiceTokenNotPresent, AwsKinesisClient.ProviderName, System.Diagnostics.EventLogEntryType.Error);
 				}
                 else
                 {
                     var logInfo = "Uploading using open API gateway url.";
-                    LOG.Debug(logInfo ?? "");
+                    LOG.Debug(logInfo);
                     EventLogUtils.WriteEntryInEvents(logInfo, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.TechpulseDevice, AwsKinesisClient.ProviderName, System.Diagnostics.EventLogEntryType.Error);
                 }
                 LOG.Info("Uploading to kinesis without auth token");
@@ -1103,7 +1103,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                         }
 
                                                         var logInfo = String.Format("Kinesis Put Record without using Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                        LOG.Warn(logInfo ?? "");
+                                                        LOG.Warn(logInfo);
                                                         if (retry == 1)
                                                         {
                                                             EventLogUtils.WriteEntryInEvents(logInfo, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.TransferSuccessViaFirstRetry, AwsKinesisClient.ProviderName, System.Diagnostics.EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1284,7 +1284,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 }
 
                                                                 var logInfo = String.Format("Kinesis Put Record using User Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(logInfo ?? "");
+                                                                LOG.Warn(logInfo);
                                                                 if (retry == 1)
                                                                 {
                                                                     EventLogUtils.WriteEntryInEvents(logInfo, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.TransferSuccessViaFirstRetry, AwsKinesisClient.ProviderName, System.Diagnostics.EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1338,7 +1338,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                                                                 }
 
                                                                 var logInfo = String.Format("Kinesis Put Record using Computer Auth Proxy, HttpResponse : {0}", response.HttpStatusCode);
-                                                                LOG.Warn(logInfo ?? "");
+                                                                LOG.Warn(logInfo);
                                                                 if (retry == 1)
                                                                 {
                                                                     EventLogUtils.WriteEntryInEvents(logInfo, System.Diagnostics.EventLogEntryType.Information, WindowsEventCodes.TransferSuccessViaFirstRetry, AwsKinesisClient.ProviderName, System.Diagnostics.EventLogEntryType.Information, "HPTADiag", "IXVEVO Analytics");
@@ -1642,7 +1642,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                         // b=2 give ", a: 1, b: 2".
                         LOG.DebugFormat("Unsuccessful request ({0}), ID = {1}, Metadata: {2}",
                             response.HttpStatusCode, response.ResponseMetadata.RequestId,
-                            response.ResponseMetadata.Metadata.Aggregate("", (s1, pair) => s1 = s1 + ", " + pair.Key + ": " + pair.Value));
+                            response.ResponseMetadata.Metadata.Aggregate("", (s1, pair) => s1 + ", " + pair.Key + ": " + pair.Value));
                     }
                 }
             }

@@ -61,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 
             var requestResult = PUT(JsonConvert.SerializeObject(putRequest), authToken, proxy, ref responseString, awsRegion, bAuth);
 
-            if (requestResult.Item1 == System.Net.HttpStatusCode.OK)
+            if (requestResult.Item1 == HttpStatusCode.OK)
             {
                 try
                 {
@@ -179,7 +179,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 
             try
             {
-                using (System.Net.Http.WebRequestHandler handler = new System.Net.Http.WebRequestHandler())
+                using (WebRequestHandler handler = new WebRequestHandler())
                 {
                     // The certificate pinning policy is attached to every request, through a proxy
                     // or not.
@@ -187,7 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
 
                     if (!string.IsNullOrEmpty(proxy))
                     {
-                        WebProxy webProxy = new System.Net.WebProxy(proxy);
+                        WebProxy webProxy = new WebProxy(proxy);
                         // Local addresses also go through the proxy.
                         webProxy.BypassProxyOnLocal = false;
                         if (bAuth)
@@ -195,7 +195,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud.Amazon
                             // With bAuth the proxy receives the Windows credentials of the running
                             // account.
                             webProxy.UseDefaultCredentials = true;
-                            webProxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                            webProxy.Credentials = CredentialCache.DefaultCredentials;
                         }
                         else
                         {
