@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace IXVEVO.TouchpointAnalyticsClient.Examples
 {
     /// <summary>
-    /// Runs the library's jobs once, end to end, in a temp data folder against the loopback
+    /// Runs each part of the library once, end to end, in a temp data folder against the loopback
     /// stand-in of the cloud services (stubs/LoopbackServer, started beforehand on port 8765 as the
     /// shipped configuration names): configuration, providers, a run, the upload.
     /// With "--dialog" it first asks for the opt-in with the dialog.
