@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
@@ -17,7 +18,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             get
             {
                 yield return BaseTouchpointAnalyticsClientPropertiesIni.IniFilePath;
-                yield return Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "TaConfiguration.json");
+                yield return Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, TaConfigurationFile.FileName);
             }
         }
 
