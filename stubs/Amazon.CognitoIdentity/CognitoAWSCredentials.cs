@@ -7,6 +7,7 @@ namespace Amazon.CognitoIdentity
     using System;
     using System.Net;
     using System.Threading.Tasks;
+    using Amazon.CognitoIdentity.Model;
     using Amazon.Runtime;
     using Newtonsoft.Json.Linq;
 
@@ -66,10 +67,7 @@ namespace Amazon.CognitoIdentity
 
         private void FetchIdentityId()
         {
-            HttpStatusCode status;
-            var result = CognitoJsonCall.Post(_config.DetermineServiceURL(), _config.Timeout, "GetId",
-                new JObject { ["IdentityPoolId"] = IdentityPoolId }, out status);
-            var id = (string)result["IdentityId"];
+            var id = new AmazonCognitoIdentityClient(this, _config).GetId(new GetIdRequest { IdentityPoolId = IdentityPoolId }).IdentityId;
             if (string.IsNullOrEmpty(id))
                 throw new AmazonServiceException("Cognito GetId answered without an IdentityId");
             _identityId = id;
