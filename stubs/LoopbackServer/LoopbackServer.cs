@@ -137,7 +137,7 @@ namespace Stubs
                 else if (path == "/refuse" && method == "POST")
                     reply = HandleRefuse(request.QueryString["on"]);
                 else if (method == "PUT")
-                    reply = HandleGatewayPut(path, body);
+                    reply = HandlePut(path, body, false);
                 else
                     reply = Error(404, "NotFoundException", "No route for " + method + " " + path);
 
@@ -170,7 +170,7 @@ namespace Stubs
                 case "AWSCognitoIdentityService.GetCredentialsForIdentity":
                     return HandleGetCredentials(body);
                 case "Kinesis_20131202.PutRecord":
-                    return HandlePutRecord(path, body);
+                    return HandlePut(path, body, true);
                 default:
                     return Error(400, "UnknownOperationException", "Operation not supported by the loopback server: " + target);
             }
@@ -218,7 +218,8 @@ namespace Stubs
             });
         }
 
-        private Reply HandlePutRecord(string path, string body)
+        /// <summary>A Kinesis PutRecord (StreamName required) or a gateway PUT (StreamName optional).</summary>
+        private Reply HandlePut(string path, string body, bool streamRequired)
         {
             if (RefusePuts)
                 return Error(500, "InternalFailure", "Puts are refused (RefusePuts is on)");
@@ -229,32 +230,13 @@ namespace Stubs
             string stream = (string)json["StreamName"];
             string key = (string)json["PartitionKey"];
             string data = (string)json["Data"];
-            if (string.IsNullOrEmpty(stream) || string.IsNullOrEmpty(key) || data == null)
-                return Error(400, "ValidationException", "StreamName, PartitionKey and Data are required");
+            if ((streamRequired && string.IsNullOrEmpty(stream)) || string.IsNullOrEmpty(key) || data == null)
+                return Error(400, "ValidationException", (streamRequired ? "StreamName, " : "") + "PartitionKey and Data are required");
             byte[] bytes = FromBase64(data);
             if (bytes == null)
                 return Error(400, "SerializationException", "Data is not valid base64");
 
             return Json(200, Store(path, stream, key, bytes));
-        }
-
-        private Reply HandleGatewayPut(string path, string body)
-        {
-            if (RefusePuts)
-                return Error(500, "InternalFailure", "Puts are refused (RefusePuts is on)");
-
-            var json = ParseObject(body);
-            if (json == null)
-                return Error(400, "SerializationException", "The request body is not a JSON object");
-            string key = (string)json["PartitionKey"];
-            string data = (string)json["Data"];
-            if (string.IsNullOrEmpty(key) || data == null)
-                return Error(400, "ValidationException", "PartitionKey and Data are required");
-            byte[] bytes = FromBase64(data);
-            if (bytes == null)
-                return Error(400, "SerializationException", "Data is not valid base64");
-
-            return Json(200, Store(path, (string)json["StreamName"], key, bytes));
         }
 
         private Reply HandleRefuse(string on)
